@@ -35,8 +35,9 @@ namespace SqlScriptRunner
                 while ((script = ReadScriptFromStream(reader)) != null)
                 {
                     // &= keeps running later batches after a failure, so one bad batch does not
-                    // stop the rest of the file.
-                    result &= runner.Run(script);
+                    // stop the rest of the file. An empty batch, from two GO lines in a row or a
+                    // leading GO, is skipped.
+                    if (script.Length > 0) result &= runner.Run(script);
                 }
 
                 reader.Close();
@@ -57,7 +58,8 @@ namespace SqlScriptRunner
         /// <summary>
         /// Returns the lines up to the next line that is only "GO" (any case, surrounding spaces
         /// ignored), without that line. Returns null at end of stream when nothing is left, or on a
-        /// read error. Two GO lines in a row give an empty string, not null, so reading goes on.
+        /// read error. Two GO lines in a row give an empty string, not null, so reading goes on;
+        /// Import skips it.
         /// </summary>
         private static string ReadScriptFromStream(StreamReader _reader)
         {

@@ -70,7 +70,7 @@ namespace SqlScriptRunner.Tests
         [Fact]
         public void ImportsEverySqlFileUnderTheFolderBatchByBatch()
         {
-            var good = Write("good.sql", "CREATE TABLE t (x INT)", "go", "INSERT INTO t VALUES (1)", "  GO  ", "INSERT INTO t VALUES (2)");
+            var good = Write("good.sql", "CREATE TABLE t (x INT)", "go", "GO", "INSERT INTO t VALUES (1)", "  GO  ", "INSERT INTO t VALUES (2)");
             var bad = Write(Path.Combine("a", "bad.sql"), "INSERT INTO missing VALUES (1)", "GO", "CREATE TABLE later (x INT)");
             Write("notes.txt", "not a script");
 
