@@ -57,9 +57,9 @@ namespace SqlScriptRunner
 
         /// <summary>
         /// Returns the lines up to the next line that is only "GO" (any case, surrounding spaces
-        /// ignored), without that line. Returns null at end of stream when nothing is left, or on a
-        /// read error. Two GO lines in a row give an empty string, not null, so reading goes on;
-        /// Import skips it.
+        /// ignored), without that line. Returns null at end of stream when nothing is left; a read
+        /// error is thrown, not taken for the end. Two GO lines in a row give an empty string, not
+        /// null, so reading goes on; Import skips it.
         /// </summary>
         private static string ReadScriptFromStream(StreamReader _reader)
         {
@@ -82,7 +82,7 @@ namespace SqlScriptRunner
             }
             catch
             {
-                return null;
+                throw;
             }
 
             if (strBuilder.Length > 0)
