@@ -28,10 +28,10 @@ namespace SqlScriptRunner
                     startPath = Environment.CurrentDirectory + startPath;
                 }
                 List<string> failedScripts = new List<string>();
-                FileContext file = new FileContext(startPath);
+                FileContext fileContext = new FileContext(startPath);
                 // Case-sensitive, so ".SQL" files are skipped. Nothing is read from disk until
                 // ToList below.
-                var files = ((IEnumerable<string>)file).Where(c => c.EndsWith(".sql"));
+                var files = fileContext.Where(c => c.EndsWith(".sql"));
 
                 string connectionString = ConfigurationSettings.AppSettings["ConnectionString"];
                 Console.Write("ConnectionString: {0}, Script path:{1} \nAre you sure? Y/N", connectionString, startPath);
