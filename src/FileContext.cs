@@ -21,7 +21,7 @@ namespace SqlScriptRunner
             }
             foreach (var dir in Directory.GetDirectories(path))
             {
-                foreach (var z in traversal(dir)) yield return z;
+                foreach (var file in traversal(dir)) yield return file;
             }
         }
 
