@@ -61,22 +61,22 @@ namespace SqlScriptRunner
         /// error is thrown, not taken for the end. Two GO lines in a row give an empty string, not
         /// null, so reading goes on; Import skips it.
         /// </summary>
-        private static string ReadScriptFromStream(StreamReader _reader)
+        private static string ReadScriptFromStream(StreamReader reader)
         {
             StringBuilder strBuilder = new StringBuilder();
 
             try
             {
-                string streamContent = null;
-                while ((streamContent = _reader.ReadLine()) != null)
+                string line = null;
+                while ((line = reader.ReadLine()) != null)
                 {
-                    if (streamContent.Trim().ToUpper() == "GO")
+                    if (line.Trim().ToUpper() == "GO")
                     {
                         return strBuilder.ToString();
                     }
                     else
                     {
-                        strBuilder.Append(streamContent.Trim() + Environment.NewLine);
+                        strBuilder.Append(line.Trim() + Environment.NewLine);
                     }
                 }
             }
