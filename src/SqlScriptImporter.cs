@@ -65,24 +65,17 @@ namespace SqlScriptRunner
         {
             StringBuilder strBuilder = new StringBuilder();
 
-            try
+            string line = null;
+            while ((line = reader.ReadLine()) != null)
             {
-                string line = null;
-                while ((line = reader.ReadLine()) != null)
+                if (line.Trim().ToUpper() == "GO")
                 {
-                    if (line.Trim().ToUpper() == "GO")
-                    {
-                        return strBuilder.ToString();
-                    }
-                    else
-                    {
-                        strBuilder.Append(line.Trim() + Environment.NewLine);
-                    }
+                    return strBuilder.ToString();
                 }
-            }
-            catch
-            {
-                throw;
+                else
+                {
+                    strBuilder.Append(line.Trim() + Environment.NewLine);
+                }
             }
 
             if (strBuilder.Length > 0)
